@@ -7,6 +7,8 @@ using LanviVan.Core;
 
 public class Program
 {
+    public static int Main(string[] args) => Run(args);
+
     private static int Run(string[] args)
     {
         // Cleanup mode returns before the web host is built, so it runs without the API, services
@@ -190,7 +192,7 @@ public class Program
         });
         api.MapPost("/scan/cancel", (ScanJobManager jobs) => { jobs.Cancel(); return Results.Accepted(); });
         api.MapPost("/scan/file", async (FileRequest req, FileScanner scanner, CancellationToken ct) =>
-            Results.Ok(await scanner.ScanAsync(req.Path, ScanSource.OnDemand, ct)));
+            Results.Ok(await scanner.ScanAsync(req.Path, ScanSource.Manual, ct)));
 
         api.MapGet("/detections", (HistoryStore h, int? limit) => h.Detections(limit ?? 200));
         api.MapGet("/scans", (HistoryStore h, int? limit) => h.Scans(limit ?? 100));

@@ -150,7 +150,7 @@ public sealed class AppUpdater(
     }
 
     /// <summary>Descarga y aplica la versión disponible; el instalador mata este proceso y lo reemplaza.</summary>
-    public async Task<string> InstallAsync(CancellationToken ct)
+    public async Task<string> InstallAsync(CancellationToken ct = default)
     {
         // A zero timeout means a second caller gets a message straight away instead of queuing
         // behind the running install.

@@ -117,7 +117,7 @@ public sealed class BackupVault
         } while (await timer.WaitForNextTickAsync(ct));
     }
 
-    public async Task<int> BackupNowAsync(CancellationToken ct)
+    public async Task<int> BackupNowAsync(CancellationToken ct = default)
     {
         // A zero timeout means a call made while another backup is running returns 0 at once
         // instead of queuing.

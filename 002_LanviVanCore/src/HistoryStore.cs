@@ -83,7 +83,7 @@ public sealed class HistoryStore
     }
 
     public void AddDetection(DateTimeOffset time, string path, string signature, string sha256, string action,
-                             ScanSource source, string? quarantineId)
+                             ScanSource source, string? quarantineId = null)
     {
         using var c = Open();
         Exec(c, "INSERT INTO detections(time,path,signature,sha256,action,source,quarantine_id) VALUES($t,$p,$s,$h,$a,$src,$q)",

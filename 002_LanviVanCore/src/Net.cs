@@ -27,8 +27,8 @@ public static class Net
     }
 
     /// <summary>Descarga solo si el archivo cambió desde <paramref name="since"/>; devuelve null si no.</summary>
-    public static async Task<byte[]?> GetIfModifiedAsync(string url, DateTimeOffset? since,
-        CancellationToken ct, long maxBytes = 64 * 1024 * 1024)
+    public static async Task<byte[]?> GetIfModifiedAsync(string url, DateTimeOffset? since = null,
+        CancellationToken ct = default, long maxBytes = 64 * 1024 * 1024)
     {
         return (await GetWithDateAsync(url, since, ct, maxBytes)).Bytes;
     }

@@ -112,7 +112,7 @@ public sealed class ProcessGuard(SettingsStore settings, FileScanner scanner,
             if (_clean.TryGetValue(path, out var prev) && prev == mark) return;  // sin cambios
 
         var result = await scanner.ScanAsync(path, ScanSource.Process, ct,
-            stopProcess: () => StopAll(path, pid));            // parar lo que corre infectado
+            beforeQuarantine: () => StopAll(path, pid));            // parar lo que corre infectado
         Interlocked.Increment(ref _checked);
 
         switch (result.Verdict)
@@ -147,7 +147,7 @@ public sealed class ProcessGuard(SettingsStore settings, FileScanner scanner,
         if (target.File is { } file && File.Exists(file))
         {
             var r = await scanner.ScanAsync(file, ScanSource.Process, ct,
-                stopProcess: () => StopProcess(pid, file));
+                beforeQuarantine: () => StopProcess(pid, file));
             Interlocked.Increment(ref _checked);
             // An infected script file has already been stopped through the callback, so the
             // command text is not scanned as well.

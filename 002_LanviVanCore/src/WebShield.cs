@@ -195,7 +195,7 @@ public sealed class WebShield
 
     /// <summary>Últimos sitios bloqueados (para el panel).</summary>
     public IEnumerable<object> RecentBlocked(int limit = 50)
-        => pu.EventsOfType("sitio", limit).Select(e => (object)new { when = e.When, domain = e.Detail });
+        => pu.EventsOfType("sitio", limit).Select(e => (object)new { when = e.Time, domain = e.Message });
 
     /// <summary>Prueba, sin secretos: si Windows envía este dominio inofensivo a 127.0.0.2 y la página responde.</summary>
     public async Task<object> TestAsync(CancellationToken ct)
