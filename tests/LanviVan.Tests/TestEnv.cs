@@ -11,7 +11,7 @@ namespace LanviVan.Tests;
 /// <summary>Entorno de las pruebas: clamd de Debian con la firma de prueba, carpetas temporales.</summary>
 public static class TestEnv
 {
-    public const int ClamdPort = 3319;
+    public static readonly int ClamdPort = int.Parse(Environment.GetEnvironmentVariable("CLAMD_PORT") ?? "3319");
     public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
     public const string EicarSignature = "TAV.Prueba.Eicar.UNOFFICIAL";
 
