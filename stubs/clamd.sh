@@ -16,9 +16,10 @@ PidFile $data/clamd.pid
 LogFile $data/logs/clamd.log
 Foreground no
 CONF
-clamd --config-file="$data/clamd-prueba.conf"
-for _ in $(seq 1 100); do
-  if printf 'zPING\0' | timeout 1 bash -c "exec 3<>/dev/tcp/127.0.0.1/$port; cat >&3; timeout 1 cat <&3" 2>/dev/null | grep -q PONG; then
+# Si clamd termina con error se sabrá abajo: responde o no.
+clamd --config-file="$data/clamd-prueba.conf" || true
+for _ in $(seq 1 300); do
+  if [ -s "$data/clamd.pid" ] && printf 'zPING\0' | timeout 1 bash -c "exec 3<>/dev/tcp/127.0.0.1/$port; cat >&3; timeout 1 cat <&3" 2>/dev/null | grep -q PONG; then
     echo "clamd listo en 127.0.0.1:$port (pid $(cat "$data/clamd.pid"))"; exit 0
   fi
   sleep 0.2

@@ -68,6 +68,9 @@ public sealed class FileScanner(
             return new FileScanResult(path, ScanVerdict.Error, null, ex.Message, 0, source, now);
         }
 
+        // Nada que analizar; y una tubería con nombre (las hay en /tmp) mide 0 y abrirla bloquearía para siempre.
+        if (info.Length == 0)
+            return new FileScanResult(path, ScanVerdict.Skipped, null, "vacío", 0, source, now);
         if (IsExcluded(path))
             return new FileScanResult(path, ScanVerdict.Skipped, null, "excluido", info.Length, source, now);
         // MaxFileSizeMb is converted to bytes with long arithmetic. For example, 100 becomes
