@@ -38,16 +38,6 @@ public sealed class RealtimeMonitor(SettingsStore settings, FileScanner scanner,
             .Concat(s.ProtectedPaths.Where(p => !string.IsNullOrWhiteSpace(p) && Directory.Exists(p)))
             .Distinct().ToList();
 
-    /// <summary>
-    /// ¿Es un archivo con algo que leer? Las tuberías y sockets (p. ej. las clr-debug-pipe de
-    /// /tmp) miden 0 y abrirlos se queda bloqueado; un archivo vacío no tiene nada que analizar.
-    /// </summary>
-    internal static bool HasContent(string path)
-    {
-        try { return new FileInfo(path).Length > 0; }
-        catch { return false; }
-    }
-
     /// <summary>Rehace los vigilantes solo si cambian las carpetas (o se enciende/apaga).</summary>
     private void Apply(AvSettings s)
     {
@@ -92,7 +82,7 @@ public sealed class RealtimeMonitor(SettingsStore settings, FileScanner scanner,
                 foreach (var (path, last) in _pending)
                 {
                     // si volvió a cambiar entre medias, se queda para la próxima vuelta
-                    if (last > due || !_pending.TryRemove(KeyValuePair.Create(path, last)) || !HasContent(path)) continue;
+                    if (last > due || !_pending.TryRemove(KeyValuePair.Create(path, last))) continue;
                     try
                     {
                         var r = await scanner.ScanAsync(path, ScanSource.Realtime, ct);

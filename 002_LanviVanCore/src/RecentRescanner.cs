@@ -47,7 +47,7 @@ public sealed class RecentRescanner(SettingsStore settings, FileScanner scanner,
         foreach (var path in ScanJobManager.Enumerate(RealtimeMonitor.Folders(settings.Current)).Distinct())
         {
             ct.ThrowIfCancellationRequested();
-            if (File.GetLastWriteTimeUtc(path) < since || !RealtimeMonitor.HasContent(path)) continue;
+            if (File.GetLastWriteTimeUtc(path) < since) continue;
             var r = await scanner.ScanAsync(path, ScanSource.Rescan, ct);
             if (r.Verdict == ScanVerdict.Skipped) continue;
             files++;

@@ -120,7 +120,7 @@ public class ComponentTests
     [Fact]
     public async Task ProcessGuard_EndsQuarantinesAndRecordsAnInfectedProgram()
     {
-        using var agent = new AgentFactory(s => { s.ProcessProtection = true; s.RealtimeEnabled = false; });
+        using var agent = new AgentFactory(s => s.ProcessProtection = true);
         var api = agent.Api();
         await Get(api, "/api/status");
         // Fuera de la carpeta del agente (la de las pruebas): lo que corre desde ahí es «el propio antivirus».

@@ -56,7 +56,8 @@ public class JobsTests
     [Fact]
     public async Task Status_Posture_RiskWhenEngineOfflineOrRealtimeOff()
     {
-        using (var agent = new AgentFactory())
+        // El tiempo real encendido, pero sin tocar lo que no es de la prueba.
+        using (var agent = new AgentFactory(s => { s.RealtimeEnabled = true; s.ExcludedPaths = ["/tmp", "/root", "/home"]; }))
         {
             var api = agent.Api();
             Assert.Equal("protected", (await Get(api, "/api/status")).GetProperty("posture").GetString());

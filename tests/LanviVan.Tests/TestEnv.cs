@@ -42,14 +42,14 @@ public static class TestEnv
 
     /// <summary>
     /// Un TAV_DATA nuevo con ajustes que apuntan al clamd de prueba y dejan apagado lo que tocaría
-    /// el equipo (hosts, carpetas de usuario, procesos, análisis programado); cada prueba enciende lo suyo.
+    /// el equipo (hosts, carpetas de usuario, /tmp, procesos, análisis programado); cada prueba enciende lo suyo.
     /// </summary>
     public static AppPaths Data(Action<AvSettings>? change = null)
     {
         var paths = new AppPaths(Directory.CreateTempSubdirectory("lanvivan-data-").FullName);
         var s = new AvSettings
         {
-            ClamdPort = ClamdPort, ManagedEngine = false, WebProtection = false, RansomwareProtection = false,
+            ClamdPort = ClamdPort, ManagedEngine = false, RealtimeEnabled = false, WebProtection = false, RansomwareProtection = false,
             ProcessProtection = false, BackupEnabled = false, ScheduledQuickScan = false, AutoUpdateApp = false,
             UpdateIntervalMinutes = 0, WatchRemovableDrives = false,
         };
