@@ -71,9 +71,10 @@ public static class StagedUpdate
             using var data = new MemoryStream();
             using (var unzip = new GZipStream(new MemoryStream(gz), CompressionMode.Decompress))
                 await unzip.CopyToAsync(data, ct);
-            if (!Same(Convert.ToHexStringLower(SHA256.HashData(data.ToArray())), e.Sha256))
+            var content = data.ToArray();
+            if (!Same(Convert.ToHexStringLower(SHA256.HashData(content)), e.Sha256))
                 throw new InvalidDataException($"El archivo descargado {e.Ruta} no coincide con el manifiesto");
-            await File.WriteAllBytesAsync(target, data.ToArray(), ct);
+            await File.WriteAllBytesAsync(target, content, ct);
         }
 
         await File.WriteAllBytesAsync(dir + ".json", manifest, ct);
