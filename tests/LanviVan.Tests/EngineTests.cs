@@ -1,4 +1,10 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
 using LanviVan.Core;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace LanviVan.Tests;
@@ -66,5 +72,34 @@ public class EngineTests
         Assert.True(engine.Status().Online);   // recargado y vuelto a consultar
         Assert.Equal("Las firmas ya estaban al día", await engine.UpdateAsync(manual: true, CancellationToken.None));
         Assert.Equal(1, changed);
+    }
+
+    [Fact]
+    public async Task ManagedEngine_StartsClamdFromPath_ScansAndEndsWithTheAgent()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Process? clamd;
+        using (var agent = new AgentFactory(s => { s.ManagedEngine = true; s.ClamdPort = port; }))
+        {
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "stubs", "prueba.ndb"), Path.Combine(agent.Paths.Signatures, "prueba.ndb"));
+            var api = agent.Api();
+            var engine = agent.Services.GetRequiredService<EngineManager>();
+            Assert.False(Directory.Exists(engine.EngineDir));
+            var conf = Path.Combine(agent.Paths.EngineConfig, "clamd.conf");
+            Assert.True(await TestEnv.WaitUntil(() => engine.Status().Online, 60));
+            Assert.Contains($"TCPSocket {port}", File.ReadAllLines(conf));
+            // el clamd que arrancó el agente, por su línea de órdenes
+            clamd = Process.GetProcessesByName("clamd").SingleOrDefault(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(conf));
+            Assert.NotNull(clamd);
+
+            var file = Path.Combine(TestEnv.Scratch(), "eicar.com");
+            File.WriteAllText(file, TestEnv.Eicar);
+            var r = await (await api.PostAsJsonAsync("/api/scan/file", new { path = file })).Content.ReadFromJsonAsync<JsonElement>();
+            Assert.Equal(("Infected", TestEnv.EicarSignature), (r.GetProperty("verdict").GetString(), r.GetProperty("signature").GetString()));
+        }
+        Assert.True(clamd.WaitForExit(10_000));
     }
 }

@@ -129,4 +129,28 @@ public class JobsTests
         var r = await (await api.PostAsJsonAsync("/api/scan/file", new { path = file })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(("Skipped", "excluido"), (r.GetProperty("verdict").GetString(), r.GetProperty("error").GetString()));
     }
+
+    [Fact]
+    public void Cleanup_RemovesHostsBlockAndTraps_KeepsTheUserFiles()
+    {
+        // Un perfil hecho para la prueba; el hosts real se guarda antes y se repone después.
+        var home = Path.Combine("/home", "lanvivan-" + Guid.NewGuid().ToString("N"));
+        var docs = Directory.CreateDirectory(Path.Combine(home, "Documents")).FullName;
+        var hosts = File.ReadAllText("/etc/hosts");
+        try
+        {
+            File.WriteAllText("/etc/hosts", $"{hosts.TrimEnd('\n')}\n{WebShield.Begin}\n127.0.0.2 malo.example\n{WebShield.End}\n");
+            foreach (var name in RansomwareGuard.TrapNames) File.WriteAllText(Path.Combine(docs, name), "trampa");
+            File.WriteAllText(Path.Combine(docs, "mio.txt"), "del usuario");
+
+            Assert.Equal(0, Program.Main(["--limpiar"]));
+            Assert.Equal(["mio.txt"], Directory.GetFiles(docs).Select(Path.GetFileName));
+            Assert.DoesNotContain(WebShield.Begin, File.ReadAllText("/etc/hosts"));
+        }
+        finally
+        {
+            File.WriteAllText("/etc/hosts", hosts);
+            Directory.Delete(home, true);
+        }
+    }
 }

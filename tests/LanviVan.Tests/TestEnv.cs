@@ -38,7 +38,17 @@ public static class TestEnv
 
     /// <summary>Carpeta de trabajo fuera de /tmp (la vigila el tiempo real) y de los perfiles de usuario.</summary>
     public static string Scratch() =>
-        Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "scratch", Guid.NewGuid().ToString("N"))).FullName;
+        Directory.CreateDirectory(Path.Combine(ScratchRoot.Value, Guid.NewGuid().ToString("N"))).FullName;
+
+    // Junto a las pruebas, salvo que la copia esté en /tmp o en un perfil: entonces en /var/tmp, borrada al salir.
+    private static readonly Lazy<string> ScratchRoot = new(() =>
+    {
+        var root = Path.Combine(AppContext.BaseDirectory, "scratch");
+        if (!new[] { "/tmp/", "/root/", "/home/" }.Any(root.StartsWith)) return root;
+        root = Directory.CreateDirectory(Path.Combine("/var/tmp", "lanvivan-pruebas-" + Guid.NewGuid().ToString("N"))).FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch { } };
+        return root;
+    });
 
     /// <summary>
     /// Un TAV_DATA nuevo con ajustes que apuntan al clamd de prueba y dejan apagado lo que tocaría
