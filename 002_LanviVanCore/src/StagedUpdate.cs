@@ -58,10 +58,9 @@ public static class StagedUpdate
         {
             var target = Path.Combine(dir, e.Ruta);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            var installed = Path.Combine(installDir, e.Ruta);
-            if (File.Exists(installed) && Same(Hash(installed), e.Sha256))
+            if (IsInstalled(e, installDir))
             {
-                File.Copy(installed, target);
+                File.Copy(Path.Combine(installDir, e.Ruta), target);
                 continue;
             }
 
@@ -87,11 +86,14 @@ public static class StagedUpdate
 
     /// <summary>Las entradas cuyo archivo instalado falta o es distinto.</summary>
     public static List<Entry> Changed(List<Entry> manifest, string installDir)
-        => manifest.Where(e =>
-        {
-            var f = Path.Combine(installDir, e.Ruta);
-            return !File.Exists(f) || !Same(Hash(f), e.Sha256);
-        }).ToList();
+        => manifest.Where(e => !IsInstalled(e, installDir)).ToList();
+
+    /// <summary>El archivo de la entrada ya está instalado con su mismo sha256.</summary>
+    private static bool IsInstalled(Entry e, string installDir)
+    {
+        var f = Path.Combine(installDir, e.Ruta);
+        return File.Exists(f) && Same(Hash(f), e.Sha256);
+    }
 
     /// <summary>
     /// --aplicar-actualizacion: copia a la instalación lo que cambia, apartando antes cada archivo como .old
