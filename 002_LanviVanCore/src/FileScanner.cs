@@ -166,10 +166,10 @@ public sealed class FileScanner(
         var windir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         if (string.IsNullOrEmpty(windir)) return false;
         var full = Normalize(path);
-        // A directory separator is appended after windir, so a sibling folder whose name only
+        // Normalize already ends windir with a separator, so a sibling folder whose name only
         // starts with it does not match. Any path containing \Temp is never treated as a Windows
         // file.
-        return full.StartsWith(Normalize(windir) + Path.DirectorySeparatorChar, PathComparison)
+        return full.StartsWith(Normalize(windir), PathComparison)
             && !full.Contains(@"\Temp", StringComparison.OrdinalIgnoreCase);
     }
 

@@ -95,8 +95,8 @@ public static class JarInspector
                     score += pts;
                 }
             }
-            // Main-Class cuyo nombre huele a RAT
-            if (mainClass is not null && Regex.IsMatch(mainClass, @"keylog|rat|stealer|spy|backdoor|hook", RegexOptions.IgnoreCase))
+            // Main-Class cuyo nombre huele a RAT ("rat" solo como palabra: RatClient, app.rat, no Generator)
+            if (mainClass is not null && Regex.IsMatch(mainClass, @"keylog|(?-i:(?<![a-z])(rat|Rat|RAT)(?![a-z]))|stealer|spy|backdoor|hook", RegexOptions.IgnoreCase))
             {
                 signals.Add("main_class_sospechosa(+30)");
                 score += 30;

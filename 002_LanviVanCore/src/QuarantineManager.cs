@@ -83,7 +83,8 @@ public sealed class QuarantineManager
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
         var blob = Path.Combine(_paths.Quarantine, id + ".tavq");
-        await using var input = File.OpenRead(blob);
+        // Opened with delete sharing, so Delete below can remove the blob while it is still open.
+        await using var input = OpenShared(blob);
         var iv = new byte[16];
         await input.ReadExactlyAsync(iv, ct);
         using var aes = Aes.Create();

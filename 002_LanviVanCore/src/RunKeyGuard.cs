@@ -146,6 +146,8 @@ public sealed class RunKeyGuard(SettingsStore settings, FileScanner scanner, Eng
         if (signature is not null)
         {
             var removed = Delete(parts[0], parts[1], name);
+            // A deleted entry is forgotten, so the same entry added again is checked again.
+            if (removed) _known.Remove(id);
             var what = removed
                 ? $"Se eliminó la entrada de inicio «{name}»: ejecutaba {signature}"
                 : $"La entrada de inicio «{name}» ejecuta {signature} y no se pudo eliminar";
@@ -170,7 +172,8 @@ public sealed class RunKeyGuard(SettingsStore settings, FileScanner scanner, Eng
         if (!OperatingSystem.IsWindows()) return false;
         try
         {
-            var r = root == "HKLM"
+            // Disposing closes the opened user hive; the predefined HKLM key is never closed.
+            using var r = root == "HKLM"
                 ? Microsoft.Win32.Registry.LocalMachine
                 : Microsoft.Win32.Registry.Users.OpenSubKey(root[4..], false);
             using var k = r?.OpenSubKey(subKey, writable: true);

@@ -328,9 +328,13 @@ public sealed class ScanJobManager(
             await tick.ConfigureAwait(false);
 
             // A job cancelled while suspended may no longer be the active one; only the slot it
-            // still owns is cleared.
+            // still owns is cleared. A job suspended just as its workers finished is over, so it
+            // is no longer kept to be resumed.
             lock (_lock)
+            {
                 if (ReferenceEquals(_active, job)) _active = null;
+                if (ReferenceEquals(_suspended, job)) _suspended = null;
+            }
 
             // Si este análisis había interrumpido a otro de menor prioridad, ése se reanuda ahora.
             ResumeSuspended();

@@ -129,5 +129,5 @@ public static class ScanTargets
     /// <summary>Sistemas de ficheros virtuales de Linux (/proc, /sys, /dev, /run) que no se analizan.</summary>
     public static bool IsPseudoFs(string path) =>
         !OperatingSystem.IsWindows()
-        && (path.StartsWith("/proc") || path.StartsWith("/sys") || path.StartsWith("/dev") || path.StartsWith("/run"));
+        && new[] { "/proc", "/sys", "/dev", "/run" }.Any(p => path == p || path.StartsWith(p + "/"));
 }

@@ -62,8 +62,9 @@ public static class ScriptInspector
             {
                 var a = args[i];
                 // The first bare argument ends option parsing: a script path becomes the file, and
-                // anything else is taken with the rest as inline command text.
-                if (!a.StartsWith('-') && !a.StartsWith('/'))
+                // anything else is taken with the rest as inline command text. Outside Windows an
+                // absolute path starting with '/' is a bare argument, not a switch.
+                if (!a.StartsWith('-') && (!a.StartsWith('/') || IsAbsolute(a)))
                 {
                     if (LooksLikeScript(a)) file = a;
                     else text = string.Join(' ', args.Skip(i));
@@ -129,11 +130,11 @@ public static class ScriptInspector
     private static bool Matches(string given, string full, int minLength) =>
         given.Length >= minLength && full.StartsWith(given, StringComparison.Ordinal);
 
-    /// <summary>Parámetros de PowerShell que consumen el valor siguiente, para no tratarlo como el script.</summary>
-    private static bool TakesValue(string name) => name is
-        "executionpolicy" or "ep" or "ex" or "if" or "of" or "wd" or "windowstyle" or "inputformat"
-        or "win" or "version" or "outputformat" or "psconsolefile" or "configurationname"
-        or "workingdirectory" or "o" or "v" or "w";
+    /// <summary>Parámetros de PowerShell que consumen el valor siguiente, para no tratarlo como el script (también abreviados: -exec, -windowst…).</summary>
+    private static bool TakesValue(string name) => name is "ep" or "if" or "of" or "wd"
+        || Matches(name, "executionpolicy", 2) || Matches(name, "windowstyle", 1) || Matches(name, "inputformat", 3)
+        || Matches(name, "outputformat", 1) || Matches(name, "version", 1) || Matches(name, "psconsolefile", 2)
+        || Matches(name, "configurationname", 3) || Matches(name, "workingdirectory", 2);
 
     /// <summary>-EncodedCommand se codifica en UTF-16LE.</summary>
     public static string? DecodeBase64Utf16(string b64)

@@ -101,10 +101,10 @@ public sealed class WebShield
                     // entries point at the warning page's address instead of the null address.
                     if (!_pageStarted) { _pageStarted = true; pw.Start(ct); Active = false; } // página arriba → al hosts también
                     var last = DateTimeOffset.TryParse(pu.Get("web.lastUpdate"), out var w) ? w : DateTimeOffset.MinValue;
-                    // The 12-hour window only decides whether to download. When it has not passed
-                    // and the shield is inactive, the block is rebuilt from the saved lists.
-                    if (DateTimeOffset.Now - last >= Every || !Active)
-                        await RefreshAsync(DateTimeOffset.Now - last >= Every, ct);
+                    // The 12-hour window only decides whether to download. Every check rebuilds the
+                    // block from the saved lists, so a change in the allowed domains applies within
+                    // a minute; the hosts file is written only when the block changed.
+                    await RefreshAsync(DateTimeOffset.Now - last >= Every, ct);
                 }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }

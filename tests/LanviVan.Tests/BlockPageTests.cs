@@ -30,6 +30,7 @@ public class BlockPageTests
     public async Task Agent_HttpAndTlsVisits_ShowPageAndReachBlockedList()
     {
         using var agent = new AgentFactory(s => s.WebProtection = true);
+        File.WriteAllLines(Path.Combine(agent.Paths.Lists, "web-malware.txt"), ["malo.example", "bueno.example"]);
         var api = agent.Api();
         var page = agent.Services.GetRequiredService<BlockPageServer>();
         Assert.True(await TestEnv.WaitUntil(() => page.Running));
@@ -46,6 +47,12 @@ public class BlockPageTests
         var blocked = await api.GetStringAsync("/api/web/blocked");
         Assert.Contains("malo-prueba.example.com", blocked);
         Assert.Contains("otro-malo.example.net", blocked);
+
+        // Un dominio permitido con la protección ya activa sale del hosts en la siguiente revisión (cada minuto).
+        Assert.True(await TestEnv.WaitUntil(() => File.ReadAllText(agent.HostsPath).Contains("127.0.0.2 bueno.example"), 60));
+        agent.Services.GetRequiredService<SettingsStore>().Update(s => s.WebAllowedDomains = ["bueno.example"]);
+        Assert.True(await TestEnv.WaitUntil(() => !File.ReadAllText(agent.HostsPath).Contains("bueno.example"), 75));
+        Assert.Contains("127.0.0.2 malo.example", File.ReadAllText(agent.HostsPath));
     }
 
     [Fact]

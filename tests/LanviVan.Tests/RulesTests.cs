@@ -98,6 +98,8 @@ public class RulesTests
     [Theory]
     [InlineData("powershell.exe", "-NoProfile -ep Bypass -File /srv/a.ps1", "/srv/a.ps1", null)]
     [InlineData("/usr/bin/pwsh", @"-w h C:\b.ps1", @"C:\b.ps1", null)]
+    [InlineData("/usr/bin/pwsh", "-exec Bypass -windowst Hidden -File /srv/a.ps1", "/srv/a.ps1", null)]
+    [InlineData("/usr/bin/pwsh", "/srv/a.ps1 -Nombre x", "/srv/a.ps1", null)]
     [InlineData("powershell", "-f rel.ps1", null, null)]
     [InlineData("powershell.exe", "-nop -e " + Enc, null, "Write-Host hola mundo")]
     [InlineData("PowerShell.EXE", "-ec " + Enc, null, "Write-Host hola mundo")]
@@ -114,6 +116,7 @@ public class RulesTests
 
     [Theory]
     [InlineData("app.Main", "", 0, "limpio")]
+    [InlineData("app.ConfigGenerator", "", 0, "limpio")]
     [InlineData("app.Main", "org/jnativehook/GlobalScreen\0javax/mail/Transport", 55, "sospechoso")]
     [InlineData("app.Keylogger\r", "org/jnativehook/keyboard/NativeKeyListener\0Lcom/x/AppData;", 70, "malicioso")]
     [InlineData(null, null, 0, "error")]
