@@ -54,12 +54,12 @@ public sealed class WebShield
     [DllImport("dnsapi.dll")]
     private static extern bool DnsFlushResolverCache();
 
-    private readonly SettingsStore ps;
-    private readonly AppPaths pt;
-    private readonly HistoryStore pu;
-    private readonly EventHub pv;
-    private readonly BlockPageServer pw;
-    private readonly ILogger<WebShield> px;
+    private readonly SettingsStore _settings;
+    private readonly AppPaths _paths;
+    private readonly HistoryStore _history;
+    private readonly EventHub _events;
+    private readonly BlockPageServer _page;
+    private readonly ILogger<WebShield> _log;
 
     // Avisos recientes para no inundar ni duplicar (dominio → cuándo se avisó).
     private readonly Dictionary<string, DateTimeOffset> _lastNotice =
@@ -71,7 +71,7 @@ public sealed class WebShield
     public WebShield(SettingsStore settings, AppPaths paths, HistoryStore history, EventHub events,
         BlockPageServer page, ILogger<WebShield> log)
     {
-        ps = settings; pt = paths; pu = history; pv = events; pw = page; px = log;
+        _settings = settings; _paths = paths; _history = history; _events = events; _page = page; _log = log;
         HostsPath = DefaultHostsPath();
     }
 
@@ -82,25 +82,25 @@ public sealed class WebShield
     public async Task RunAsync(CancellationToken ct)
     {
         // Subscribed once, so the handler stays attached while the page is stopped and restarted.
-        pw.Blocked += OnBlocked; // el listener de la página puede estar encendido o no, según el ajuste
+        _page.Blocked += OnBlocked; // el listener de la página puede estar encendido o no, según el ajuste
         using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));
         while (true)
         {
             try
             {
-                if (!ps.Current.WebProtection)
+                if (!_settings.Current.WebProtection)
                 {
                     // HasBlock also catches a block left by an earlier run while Active is still
                     // false.
                     if (Active || HasBlock()) { Remove(HostsPath); Active = false; Blocked = 0; Changed("Protección web desactivada"); }
-                    if (_pageStarted) { pw.Stop(); _pageStarted = false; }
+                    if (_pageStarted) { _page.Stop(); _pageStarted = false; }
                 }
                 else
                 {
                     // Marking the shield inactive forces the next check to rewrite the block, so
                     // entries point at the warning page's address instead of the null address.
-                    if (!_pageStarted) { _pageStarted = true; pw.Start(ct); Active = false; } // página arriba → al hosts también
-                    var last = DateTimeOffset.TryParse(pu.Get("web.lastUpdate"), out var w) ? w : DateTimeOffset.MinValue;
+                    if (!_pageStarted) { _pageStarted = true; _page.Start(ct); Active = false; } // página arriba → al hosts también
+                    var last = DateTimeOffset.TryParse(_history.Get("web.lastUpdate"), out var w) ? w : DateTimeOffset.MinValue;
                     // The 12-hour window only decides whether to download. Every check rebuilds the
                     // block from the saved lists, so a change in the allowed domains applies within
                     // a minute; the hosts file is written only when the block changed.
@@ -108,7 +108,7 @@ public sealed class WebShield
                 }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-            catch (Exception ex) { px.LogWarning(ex, "Protección web"); }
+            catch (Exception ex) { _log.LogWarning(ex, "Protección web"); }
             if (!await timer.WaitForNextTickAsync(ct)) break;
         }
     }
@@ -125,14 +125,14 @@ public sealed class WebShield
                     try
                     {
                         var bytes = await Net.GetIfModifiedAsync(url, null, ct, 16L * 1024 * 1024);
-                        var parsed = Parse(System.Text.Encoding.UTF8.GetString(bytes));
+                        var parsed = Parse(Encoding.UTF8.GetString(bytes));
                         // A list with fewer than 50 usable names counts as a failure. The next
                         // mirror is tried and the saved copy is left untouched.
                         if (parsed.Count < 50) throw new InvalidDataException("lista sospechosamente corta");
-                        await File.WriteAllLinesAsync(Path.Combine(pt.Lists, $"web-{name}.txt"), parsed, ct);
+                        await File.WriteAllLinesAsync(Path.Combine(_paths.Lists, $"web-{name}.txt"), parsed, ct);
                     }
                     catch (OperationCanceledException) { throw; }
-                    catch (Exception ex) { px.LogWarning("Lista {Name} desde {Url}: {Msg}", name, url, ex.Message); continue; }
+                    catch (Exception ex) { _log.LogWarning("Lista {Name} desde {Url}: {Msg}", name, url, ex.Message); continue; }
                     // The first mirror that succeeds ends the loop for that source. The remaining
                     // mirrors are backups only.
                     break;
@@ -140,7 +140,7 @@ public sealed class WebShield
             }
             // The stamp is saved even if every mirror failed, so a failed download is retried only
             // after the next 12-hour window.
-            pu.Set("web.lastUpdate", DateTimeOffset.Now.ToString("O"));
+            _history.Set("web.lastUpdate", DateTimeOffset.Now.ToString("O"));
         }
 
         // Ordinal sorting gives the same order on every run. Identical lists then produce
@@ -148,10 +148,10 @@ public sealed class WebShield
         var all = new SortedSet<string>(StringComparer.Ordinal);
         foreach (var (name, _) in Sources)
         {
-            var p = Path.Combine(pt.Lists, $"web-{name}.txt");
+            var p = Path.Combine(_paths.Lists, $"web-{name}.txt");
             if (File.Exists(p)) all.UnionWith(Parse(await File.ReadAllTextAsync(p, ct)));
         }
-        var allowed = ps.Current.WebAllowedDomains.Select(d => d.Trim().ToLowerInvariant()).Where(d => d.Length > 0).ToList();
+        var allowed = _settings.Current.WebAllowedDomains.Select(d => d.Trim().ToLowerInvariant()).Where(d => d.Length > 0).ToList();
         // The leading dot keeps "example.com" from matching "badexample.com". An allowed domain
         // removes itself and all its subdomains.
         all.RemoveWhere(d => allowed.Any(a => d == a || d.EndsWith("." + a, StringComparison.Ordinal)));
@@ -162,12 +162,12 @@ public sealed class WebShield
         // ningún DNS real, así que no puede bloquear un sitio genuino.
         all.Add("prueba-bloqueo.technical-antivirus.invalid");
         // Con la página de aviso activa se redirige a ella; si no, a una dirección nula que corta al instante.
-        var v4 = pw.Running ? "127.0.0.2" : "0.0.0.0";
-        var v6 = pw.Running ? "::1" : "::";
+        var v4 = _page.Running ? "127.0.0.2" : "0.0.0.0";
+        var v6 = _page.Running ? "::1" : "::";
         if (Apply(HostsPath, all, v4, v6))
         {
             FlushDns();
-            pu.Log("web", $"Protección web: {all.Count:N0} sitios peligrosos bloqueados");
+            _history.Log("web", $"Protección web: {all.Count:N0} sitios peligrosos bloqueados");
         }
         // The count includes the test hostname added above.
         Blocked = all.Count;
@@ -178,7 +178,7 @@ public sealed class WebShield
     {
         if (domain == "prueba-bloqueo.technical-antivirus.invalid")
         {
-            pv.Publish(new AgentEvent("web-test", "Prueba de protección web: el sitio de prueba quedó bloqueado", new { domain }));
+            _events.Publish(new AgentEvent("web-test", "Prueba de protección web: el sitio de prueba quedó bloqueado", new { domain }));
             return;
         }
         lock (_lastNotice)
@@ -189,13 +189,13 @@ public sealed class WebShield
             _lastNotice[domain] = DateTimeOffset.Now;
             if (_lastNotice.Count > 500) _lastNotice.Clear(); // medida de seguridad: nunca crece sin límite
         }
-        pu.Log("sitio", domain);
-        pv.Publish(new AgentEvent("web-blocked", $"Se bloqueó el sitio peligroso {domain}", new { domain, https }));
+        _history.Log("sitio", domain);
+        _events.Publish(new AgentEvent("web-blocked", $"Se bloqueó el sitio peligroso {domain}", new { domain, https }));
     }
 
     /// <summary>Últimos sitios bloqueados (para el panel).</summary>
     public IEnumerable<object> RecentBlocked(int limit = 50)
-        => pu.EventsOfType("sitio", limit).Select(e => (object)new { when = e.Time, domain = e.Message });
+        => _history.EventsOfType("sitio", limit).Select(e => new { when = e.Time, domain = e.Message });
 
     /// <summary>Prueba, sin secretos: si Windows envía este dominio inofensivo a 127.0.0.2 y la página responde.</summary>
     public async Task<object> TestAsync(CancellationToken ct)
@@ -207,7 +207,7 @@ public sealed class WebShield
         // the null address.
         var hostsOk = addrs.Any(a => a.ToString() is "127.0.0.2" or "127.0.0.1" or "0.0.0.0" or "::1" or "::");
         var pageOk = false;
-        if (hostsOk && pw.Running)
+        if (hostsOk && _page.Running)
         {
             try
             {
@@ -217,7 +217,7 @@ public sealed class WebShield
             }
             catch { }
         }
-        var msg = !ps.Current.WebProtection
+        var msg = !_settings.Current.WebProtection
             ? "La protección web está desactivada en Ajustes."
             : !hostsOk
                 ? "El bloqueo no está aplicado todavía (puede tardar un minuto después de encender la protección)."
@@ -237,7 +237,7 @@ public sealed class WebShield
             && !IPAddress.TryParse(host, out _)
             && host.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_');
 
-    private void Changed(string msg) => pv.Publish(new AgentEvent("web", msg, new { Active, Blocked }));
+    private void Changed(string msg) => _events.Publish(new AgentEvent("web", msg, new { Active, Blocked }));
 
     // ---- lista y hosts ----
 
