@@ -271,8 +271,8 @@ public sealed class AmsiBridge(SettingsStore settings, FileScanner scanner, Engi
         lock (_cleanCache)
             if (_cleanCache.TryGetValue(sha, out var ok) && DateTimeOffset.Now - ok < CacheLife) return false;   // este mismo script ya pasó sin pegas
         var text = LooksUtf16(content) ? Encoding.Unicode.GetString(content) : Encoding.UTF8.GetString(content);
-        var name2 = await scanner.ScanTextAsync(text, ct, true);
-        if (name2 == null)
+        var signature = await scanner.ScanTextAsync(text, ct, true);
+        if (signature == null)
         {
             lock (_cleanCache)
             {
@@ -287,7 +287,7 @@ public sealed class AmsiBridge(SettingsStore settings, FileScanner scanner, Engi
         {
             Interlocked.Increment(ref _blocked);
             // A self-test hit raises only the test event and is never written to the history.
-            if (name2.StartsWith(TestSignature, StringComparison.Ordinal))   // la prueba pedida desde Ajustes
+            if (signature.StartsWith(TestSignature, StringComparison.Ordinal))   // la prueba pedida desde Ajustes
                 events.Publish(new AgentEvent("amsi-test", "Prueba de revisión de scripts: el código de prueba fue bloqueado", new { App = app }));
             else
             {
@@ -301,9 +301,9 @@ public sealed class AmsiBridge(SettingsStore settings, FileScanner scanner, Engi
                     if (_lastNotice.Count > 1000) _lastNotice.Clear();   // no crece sin fin
                 }
                 var item = "script en " + ShortApp(app) + (string.IsNullOrWhiteSpace(name) ? "" : $" ({name})");
-                history.AddDetection(DateTimeOffset.Now, item, name2, sha, "Bloqueado antes de ejecutarse", ScanSource.Amsi);
-                history.Log("amenaza", $"{name2} en un {item} — bloqueado antes de ejecutarse");
-                events.Publish(new AgentEvent("threat", $"Amenaza {name2}: {item}", new { Item = item, DetectionName = name2, Sha256 = sha, Action = "Bloqueado antes de ejecutarse", Source = "Amsi" }));
+                history.AddDetection(DateTimeOffset.Now, item, signature, sha, "Bloqueado antes de ejecutarse", ScanSource.Amsi);
+                history.Log("amenaza", $"{signature} en un {item} — bloqueado antes de ejecutarse");
+                events.Publish(new AgentEvent("threat", $"Amenaza {signature}: {item}", new { Item = item, DetectionName = signature, Sha256 = sha, Action = "Bloqueado antes de ejecutarse", Source = "Amsi" }));
             }
         }
         return true;

@@ -186,12 +186,12 @@ public sealed class FileScanner(
         if (IsWindowsFile(path))
         {
             const string windowsAction = "Detectado (archivo de Windows: no se tocó)";
-            var when0 = DateTimeOffset.Now;
-            history.AddDetection(when0, path, signature, sha, windowsAction, source, null);
+            var detected = DateTimeOffset.Now;
+            history.AddDetection(detected, path, signature, sha, windowsAction, source, null);
             history.Log("amenaza", $"{signature} en {path} — {windowsAction}");
             events.Publish(new AgentEvent("threat", $"Aviso {signature}: {Path.GetFileName(path)} (archivo de Windows, no se tocó)",
                 new { path, signature, sha256 = sha, action = windowsAction, source = source.ToString(), quarantineId = (string?)null }));
-            return new FileScanResult(path, ScanVerdict.Infected, signature, null, size, source, when0);
+            return new FileScanResult(path, ScanVerdict.Infected, signature, null, size, source, detected);
         }
 
         var prefix = "";

@@ -72,7 +72,7 @@ public sealed class RunKeyGuard(SettingsStore settings, FileScanner scanner, Eng
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     IEnumerable<(string Id, string Command)> Snapshot()
     {
-        var out_ = new List<(string, string)>();
+        var entries = new List<(string, string)>();
 
         void Read(Microsoft.Win32.RegistryKey root, string rootName)
         {
@@ -85,7 +85,7 @@ public sealed class RunKeyGuard(SettingsStore settings, FileScanner scanner, Eng
                     foreach (var name in key.GetValueNames())
                     {
                         if (key.GetValue(name) is not string cmd) continue;
-                        out_.Add(($"{rootName}|{path}|{name}", cmd));
+                        entries.Add(($"{rootName}|{path}|{name}", cmd));
                     }
                 }
                 catch { /* colmena ilegible en este momento */ }
@@ -107,7 +107,7 @@ public sealed class RunKeyGuard(SettingsStore settings, FileScanner scanner, Eng
         }
         catch { /* sin sesiones de usuario cargadas */ }
 
-        return out_;
+        return entries;
     }
 
     async Task CheckAsync(string id, string command, CancellationToken ct)
