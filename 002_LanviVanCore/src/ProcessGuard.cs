@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 
 namespace LanviVan.Core;
@@ -17,14 +18,14 @@ public sealed class ProcessGuard(SettingsStore settings, FileScanner scanner,
     private const int MaxRemembered = 20000;
     private readonly Dictionary<string, CleanMark> _clean = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<int> _seen = [];
-    private readonly System.Threading.Channels.Channel<(int Pid, string Path)> _queue =
-        System.Threading.Channels.Channel.CreateBounded<(int, string)>(
-            new System.Threading.Channels.BoundedChannelOptions(2000)
-            { FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest });
-    private readonly System.Threading.Channels.Channel<(int Pid, string Path)> _scripts =
-        System.Threading.Channels.Channel.CreateBounded<(int, string)>(
-            new System.Threading.Channels.BoundedChannelOptions(500)
-            { FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest });
+    private readonly Channel<(int Pid, string Path)> _queue =
+        Channel.CreateBounded<(int, string)>(
+            new BoundedChannelOptions(2000)
+            { FullMode = BoundedChannelFullMode.DropOldest });
+    private readonly Channel<(int Pid, string Path)> _scripts =
+        Channel.CreateBounded<(int, string)>(
+            new BoundedChannelOptions(500)
+            { FullMode = BoundedChannelFullMode.DropOldest });
     private long _checked;
     private long _blocked;
 
@@ -80,7 +81,7 @@ public sealed class ProcessGuard(SettingsStore settings, FileScanner scanner,
         _seen.IntersectWith(seenNow);                          // olvida los que cerraron
     }
 
-    private async Task WorkAsync(System.Threading.Channels.Channel<(int Pid, string Path)> queue, CancellationToken ct)
+    private async Task WorkAsync(Channel<(int Pid, string Path)> queue, CancellationToken ct)
     {
         await foreach (var (pid, path) in queue.Reader.ReadAllAsync(ct))
         {
@@ -173,16 +174,15 @@ public sealed class ProcessGuard(SettingsStore settings, FileScanner scanner,
         var sig = await scanner.ScanTextAsync(whole, ct);
         Interlocked.Increment(ref _checked);
         if (sig is null) return;
-        var scan = new EngineScan(ScanVerdict.Infected, sig);
         Interlocked.Increment(ref _blocked);
         await StopProcess(pid, null);
         var vector = $"comando de {Path.GetFileName(host)}";
         // The hash of the scanned text stands in for a file hash in history and events.
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(whole))).ToLowerInvariant();
-        history.AddDetection(DateTimeOffset.Now, vector, scan.Signature, hash, "Programa cerrado", ScanSource.Process);
-        history.Log("amenaza", $"{scan.Signature} en un {vector} — se cerró");
-        events.Publish(new AgentEvent("threat", $"Amenaza {scan.Signature}: {vector}",
-            new { path = vector, scan.Signature, sha256 = hash, action = "Programa cerrado", source = "Process" }));
+        history.AddDetection(DateTimeOffset.Now, vector, sig, hash, "Programa cerrado", ScanSource.Process);
+        history.Log("amenaza", $"{sig} en un {vector} — se cerró");
+        events.Publish(new AgentEvent("threat", $"Amenaza {sig}: {vector}",
+            new { path = vector, signature = sig, sha256 = hash, action = "Programa cerrado", source = "Process" }));
     }
 
     /// <summary>Cierra solo el proceso que ejecutaba el script o el comando malicioso.</summary>
@@ -256,14 +256,14 @@ public sealed class ProcessGuard(SettingsStore settings, FileScanner scanner,
 
     private static string? WindowsImagePath(int pid)
     {
-        const uint onlyLimited = 0x1000;
-        var h = OpenProcess(onlyLimited, false, pid);
+        const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+        var h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
         // A zero handle means the process could not be opened, for example because it has exited
         // or access was denied.
         if (h == IntPtr.Zero) return null;
         try
         {
-            var sb = new System.Text.StringBuilder(1024);
+            var sb = new StringBuilder(1024);
             var size = sb.Capacity;
             // On success, size holds the number of characters written, excluding the terminator.
             return QueryFullProcessImageNameW(h, 0, sb, ref size) ? sb.ToString(0, size) : null;
@@ -275,7 +275,7 @@ public sealed class ProcessGuard(SettingsStore settings, FileScanner scanner,
     private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     private static extern bool QueryFullProcessImageNameW(IntPtr process, int flags,
-        System.Text.StringBuilder name, ref int size);
+        StringBuilder name, ref int size);
     [System.Runtime.InteropServices.DllImport("kernel32.dll")]
     private static extern bool CloseHandle(IntPtr h);
 
