@@ -316,7 +316,7 @@ public sealed class AppUpdater(
             $"Unregister-ScheduledTask -TaskName '{RescueTask}' -Confirm:$false";
         // EncodedCommand takes base64 of UTF-16LE, which is Encoding.Unicode. This avoids quoting
         // the script inside the outer script.
-        var b = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(s));
+        var b = Convert.ToBase64String(Encoding.Unicode.GetBytes(s));
         await PowerShellAsync(
             $"$a = New-ScheduledTaskAction -Execute 'powershell.exe' -Argument '-NoProfile -NonInteractive -EncodedCommand {b}'; " +
             $"$t = New-ScheduledTaskTrigger -Once -At (Get-Date).AddMinutes(5); " +
@@ -327,7 +327,7 @@ public sealed class AppUpdater(
 
     static async Task PowerShellAsync(string script, CancellationToken ct)
     {
-        var b64 = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
+        var b64 = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
         using var p = Process.Start(new ProcessStartInfo("powershell.exe",
             "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + b64)
         { UseShellExecute = false, CreateNoWindow = true });
@@ -346,7 +346,7 @@ public sealed class AppUpdater(
         if (!File.Exists(Marker)) return;
         // El programa volvió a arrancar: la tarea de rescate ya no hace falta.
         if (OperatingSystem.IsWindows())
-            PowerShellAsync("Unregister-ScheduledTask -TaskName 'LanviVan rescate' -Confirm:$false -ErrorAction SilentlyContinue", CancellationToken.None);
+            PowerShellAsync($"Unregister-ScheduledTask -TaskName '{RescueTask}' -Confirm:$false -ErrorAction SilentlyContinue", CancellationToken.None);
         try
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(Marker));
