@@ -313,7 +313,7 @@ public class Program
                 {
                     // Each event is one "data:" line followed by a blank line, and is flushed
                     // immediately so it is not held in a buffer.
-                    await ctx.Response.WriteAsync("data: " + System.Text.Json.JsonSerializer.Serialize(ev, json) + "\n\n", ct);
+                    await ctx.Response.WriteAsync("data: " + JsonSerializer.Serialize(ev, json) + "\n\n", ct);
                     await ctx.Response.Body.FlushAsync(ct);
                 }
             }

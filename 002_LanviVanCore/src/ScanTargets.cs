@@ -21,7 +21,7 @@ public static class ScanTargets
     /// crea para que las copien los nuevos (Public, Default, Default User, All Users); en
     /// Linux los de /home y /root.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<string> UserProfiles()
+    private static IEnumerable<string> UserProfiles()
     {
         // Windows reads profiles from the Users folder on the system drive; any other OS reads
         // /home plus /root, which sits outside /home.
@@ -29,11 +29,11 @@ public static class ScanTargets
         {
             // GetPathRoot returns something like "C:\" from the system directory; the literal is
             // used only when that comes back null.
-            var usersRoot = System.IO.Path.Combine(System.IO.Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\", "Users");
-            if (!System.IO.Directory.Exists(usersRoot)) yield break;
-            foreach (var profile in System.IO.Directory.EnumerateDirectories(usersRoot))
+            var usersRoot = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\", "Users");
+            if (!Directory.Exists(usersRoot)) yield break;
+            foreach (var profile in Directory.EnumerateDirectories(usersRoot))
             {
-                var name = System.IO.Path.GetFileName(profile);
+                var name = Path.GetFileName(profile);
                 // These names are skipped exactly and case-sensitively, so a folder named "public"
                 // in lower case is still yielded as a profile.
                 if (name is "Public" or "Default" or "Default User" or "All Users") continue;
@@ -42,8 +42,8 @@ public static class ScanTargets
         }
         else
         {
-            if (System.IO.Directory.Exists("/home"))
-                foreach (var profile in System.IO.Directory.EnumerateDirectories("/home")) yield return profile;
+            if (Directory.Exists("/home"))
+                foreach (var profile in Directory.EnumerateDirectories("/home")) yield return profile;
             // /root is yielded without checking that it exists; callers filter with
             // Directory.Exists.
             yield return "/root";
@@ -51,10 +51,10 @@ public static class ScanTargets
     }
 
     /// <summary>Carpetas trampa: Desktop, Documents y Pictures de cada perfil que existan.</summary>
-    public static System.Collections.Generic.List<string> TrapFolders() =>
+    public static List<string> TrapFolders() =>
         UserProfiles()
-            .SelectMany(u => new[] { "Desktop", "Documents", "Pictures" }.Select(s => System.IO.Path.Combine(u, s)))
-            .Where(System.IO.Directory.Exists)
+            .SelectMany(u => new[] { "Desktop", "Documents", "Pictures" }.Select(s => Path.Combine(u, s)))
+            .Where(Directory.Exists)
             .Distinct()
             .ToList();
 
@@ -62,32 +62,32 @@ public static class ScanTargets
     /// Carpetas del tiempo real: para todo perfil, Downloads/Desktop/Documents y sus
     /// nombres en español + el inicio automático común; en Linux /tmp.
     /// </summary>
-    public static System.Collections.Generic.List<string> DefaultRealtime()
+    public static List<string> DefaultRealtime()
     {
         // Both the English and the Spanish folder names are added for every profile, since either
         // may exist; the final filter keeps only real ones.
-        var list = new System.Collections.Generic.List<string>();
+        var list = new List<string>();
         foreach (var u in UserProfiles())
         {
             foreach (var f in new[] { "Downloads", "Desktop", "Documents", "Descargas", "Escritorio", "Documentos" })
-                list.Add(System.IO.Path.Combine(u, f));
+                list.Add(Path.Combine(u, f));
         }
         if (OperatingSystem.IsWindows())
-            list.Add(System.IO.Path.Combine(
+            list.Add(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Microsoft", "Windows", "Start Menu", "Programs", "Startup"));
         else
             list.Add("/tmp");
         // Distinct runs before the existence check, so each path is tested only once; the
         // comparison is case-sensitive, so "Desktop" and "desktop" both survive.
-        return list.Distinct().Where(System.IO.Directory.Exists).ToList();
+        return list.Distinct().Where(Directory.Exists).ToList();
     }
 
     /// <summary>
     /// Análisis rápido: el tiempo real + Temp (perfil y del Windows en Windows; /var/tmp) y
     /// el inicio automático de TODOS los perfiles de usuario.
     /// </summary>
-    public static System.Collections.Generic.List<string> Quick()
+    public static List<string> Quick()
     {
         // Starts from the real-time list, so a quick scan always covers at least what real time
         // watches.
@@ -99,18 +99,18 @@ public static class ScanTargets
             {
                 // Per-user Temp and the per-user Startup folder are only added on Windows; on
                 // Linux the profile loop adds nothing.
-                list.Add(System.IO.Path.Combine(u, "AppData", "Local", "Temp"));
-                list.Add(System.IO.Path.Combine(u, "AppData", "Roaming", "Microsoft", "Windows", "Start Menu", "Programs", "Startup"));
+                list.Add(Path.Combine(u, "AppData", "Local", "Temp"));
+                list.Add(Path.Combine(u, "AppData", "Roaming", "Microsoft", "Windows", "Start Menu", "Programs", "Startup"));
             }
         }
         // Temp del SISTEMA; el de cada perfil ya se cubre arriba.
         if (OperatingSystem.IsWindows())
-            list.Add(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp"));
+            list.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp"));
         else
             list.Add("/var/tmp");
         // Paths repeated from the real-time list are removed here, and missing folders are
         // dropped.
-        return list.Distinct().Where(System.IO.Directory.Exists).ToList();
+        return list.Distinct().Where(Directory.Exists).ToList();
     }
 
     /// <summary>
@@ -118,11 +118,11 @@ public static class ScanTargets
     /// are never part of a full scan. Elsewhere the whole tree starts at "/", and IsPseudoFs is
     /// what prunes /proc, /sys, /dev and /run.
     /// </summary>
-    public static System.Collections.Generic.List<string> Full()
+    public static List<string> Full()
     {
         if (!OperatingSystem.IsWindows()) return new() { "/" };
-        return System.IO.DriveInfo.GetDrives()
-            .Where(d => d.IsReady && d.DriveType == System.IO.DriveType.Fixed)
+        return DriveInfo.GetDrives()
+            .Where(d => d.IsReady && d.DriveType == DriveType.Fixed)
             .Select(d => d.RootDirectory.FullName).ToList();
     }
 

@@ -18,9 +18,9 @@ public sealed class Scheduler
     /// Checks once a minute, so the scan starts within about a minute after the configured time.
     /// Cancelling the token makes WaitForNextTickAsync throw instead of returning false.
     /// </summary>
-    public async System.Threading.Tasks.Task RunAsync(System.Threading.CancellationToken ct)
+    public async Task RunAsync(CancellationToken ct)
     {
-        using var timer = new System.Threading.PeriodicTimer(TimeSpan.FromMinutes(1));
+        using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));
         while (await timer.WaitForNextTickAsync(ct))
         {
             var s = _settings.Current;
