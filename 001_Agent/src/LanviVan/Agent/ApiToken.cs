@@ -3,7 +3,7 @@ using LanviVan.Core;
 
 namespace LanviVan.Agent;
 
-// El token de la API local (NFR-08): el servicio lo genera; SYSTEM y administradores lo controlan, los usuarios sólo lo leen.
+// El token de la API local: el servicio lo genera; SYSTEM y administradores lo controlan, los usuarios sólo lo leen.
 public static class ApiToken
 {
     public static string LoadOrCreate(AppPaths paths)
