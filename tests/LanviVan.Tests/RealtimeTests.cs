@@ -29,9 +29,9 @@ public class RealtimeTests
         var rt = (await Get(api, "/api/status"))["realTime"]!;
         Assert.Contains(dir, rt["watchedPaths"]!.AsArray().Select(p => (string?)p));
 
-        // una ráfaga de escrituras al mismo archivo: un solo análisis, una sola detección
+        // una ráfaga de escrituras al mismo archivo (pausas fijas, sin depender del thread pool): un solo análisis, una sola detección
         var bad = Path.Combine(dir, "malo.txt");
-        for (var i = 0; i < 5; i++) { File.WriteAllText(bad, TestEnv.Eicar); await Task.Delay(50); }
+        for (var i = 0; i < 5; i++) { File.WriteAllText(bad, TestEnv.Eicar); Thread.Sleep(50); }
         Assert.True(await TestEnv.WaitUntil(() => !File.Exists(bad), 10));
         await Task.Delay(1500);
         var hit = Assert.Single((await Get(api, "/api/detections")).AsArray(), d => (string?)d!["path"] == bad)!;
